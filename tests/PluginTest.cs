@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using GameNetcodeStuff;
 using SuicideBomberMod;
 using UnityEngine;
 using Xunit;
@@ -56,6 +57,15 @@ namespace SuicideBomberMod.Tests
         protected static void Step(float seconds, float frame = 0.125f)
         {
             for (float t = 0f; t < seconds; t += frame) Engine.Step(frame);
+        }
+
+        /// <summary>Lands with the seed and waits for the doors plus 4.5 s; returns the active bombers.</summary>
+        protected List<PlayerControllerB> Land(int seed)
+        {
+            Round.randomMapSeed = seed;
+            Round.StartCoroutine(Round.openingDoorsSequence());
+            Step(7f);
+            return Round.allPlayerScripts.Where(BomberManager.IsActiveBomber).ToList();
         }
     }
 }

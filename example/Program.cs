@@ -1,13 +1,16 @@
 // Does the host's part: loads the plugin the way the BepInEx mod loader does and plays a round in the
-// stand-in game. Argument: the map seed (12 when none is given).
+// stand-in game. Arguments: the map seed (12 when none is given); "detonate" to press the detonate key
+// halfway down instead of diving into the ground.
 using System;
 using System.Linq;
 using GameNetcodeStuff;
 using SuicideBomberMod;
 using UnityEngine;
+using UnityEngine.InputSystem;
 
 const float Frame = 0.125f;
 int seed = args.Select(a => int.TryParse(a, out int s) ? s : (int?)null).FirstOrDefault(s => s != null) ?? 12;
+bool detonate = args.Contains("detonate");
 
 StartOfRound round = ShipScene.Build();
 new GameObject("BepInEx_Manager").AddComponent<Plugin>();
@@ -16,10 +19,34 @@ round.randomMapSeed = seed;
 Console.WriteLine($"[Example] Landing on a moon with map seed {seed}.");
 round.StartCoroutine(round.openingDoorsSequence());
 for (float t = 0f; t < 10f && !round.allPlayerScripts.Any(BomberManager.IsActiveBomber); t += Frame) Engine.Step(Frame);
-Step(2f);
+var bombers = round.allPlayerScripts.Where(BomberManager.IsActiveBomber).ToList();
+
+PlayerControllerB local = round.localPlayerController;
+if (BomberManager.IsActiveBomber(local))
+{
+    float spawnHeight = local.transform.position.y;
+    Keyboard.current.Press(Plugin.Instance.FastDescentKey.Value);
+    for (int frame = 1; !local.isPlayerDead && frame < 1000; frame++)
+    {
+        if (detonate && local.transform.position.y <= spawnHeight / 2f)
+        {
+            Console.WriteLine($"[Example] {local.playerUsername} presses [{Plugin.Instance.DetonateKey.Value}] at {local.transform.position.y:F1} m.");
+            Keyboard.current.Press(Plugin.Instance.DetonateKey.Value);
+        }
+        Engine.Step(Frame);
+        if (frame % 8 == 0) Console.WriteLine($"[Example] {local.playerUsername} is {local.transform.position.y:F1} m up, falling at {-local.fallValue} m/s.");
+    }
+    Keyboard.current.Release(Plugin.Instance.FastDescentKey.Value);
+}
+foreach (PlayerControllerB remote in bombers.Where(b => b != local))
+{
+    Console.WriteLine($"[Example] {remote.playerUsername}'s own client reports their death.");
+    remote.KillPlayerClientRpc((int)remote.playerClientId, true, Vector3.zero, (int)CauseOfDeath.Blast, 0, Vector3.zero);
+}
+Step(1f);
 foreach (PlayerControllerB player in round.allPlayerScripts)
 {
-    Console.WriteLine($"[Example] {player.playerUsername} at {player.transform.position}{(BomberManager.IsActiveBomber(player) ? ", a bomber" : "")}");
+    Console.WriteLine($"[Example] {player.playerUsername} at {player.transform.position}: {(player.isPlayerDead ? "dead" : $"health {player.health}")}");
 }
 
 void Step(float seconds)

@@ -7,6 +7,7 @@ using GameNetcodeStuff;
 using SuicideBomberMod;
 using UnityEngine;
 using UnityEngine.InputSystem;
+using Object = UnityEngine.Object;
 
 const float Frame = 0.125f;
 int seed = args.Select(a => int.TryParse(a, out int s) ? s : (int?)null).FirstOrDefault(s => s != null) ?? 12;
@@ -47,6 +48,46 @@ Step(1f);
 foreach (PlayerControllerB player in round.allPlayerScripts)
 {
     Console.WriteLine($"[Example] {player.playerUsername} at {player.transform.position}: {(player.isPlayerDead ? "dead" : $"health {player.health}")}");
+}
+
+foreach (RagdollGrabbableObject body in Object.FindObjectsOfType<RagdollGrabbableObject>())
+{
+    Console.WriteLine($"[Example] {body.ragdoll.GetComponentInChildren<ScanNodeProperties>().headerText}: scrap value {body.scrapValue}, scan reads \"{body.GetComponentInChildren<ScanNodeProperties>().subText}\"");
+}
+
+PlayerControllerB victim = round.allPlayerScripts.FirstOrDefault(p => p.isPlayerDead && !bombers.Contains(p));
+PlayerControllerB carrier = round.allPlayerScripts.FirstOrDefault(p => !p.isPlayerDead);
+if (victim != null && carrier != null)
+{
+    Console.WriteLine($"[Example] {carrier.playerUsername} carries {victim.playerUsername}'s body into the ship.");
+    carrier.currentlyHeldObject = victim.deadBody.grabBodyObject;
+    carrier.currentlyHeldObject.isHeld = true;
+    carrier.currentlyHeldObject.playerHeldBy = carrier;
+    carrier.TeleportPlayer(round.elevatorTransform.position + new Vector3(2f, 0f, 1f));
+    Step(1f);
+}
+
+round.ShipLeave();
+Step(5f);
+PrintBodyCopies();
+
+Console.WriteLine("[Example] At the Company: the body copies go on the desk.");
+DepositItemsDesk desk = Object.FindObjectOfType<DepositItemsDesk>();
+desk.itemsOnCounter.AddRange(Object.FindObjectsOfType<RagdollGrabbableObject>());
+desk.SellItemsOnServer();
+
+round.ShipLeave();
+Step(5f);
+PrintBodyCopies();
+
+void PrintBodyCopies()
+{
+    var copies = Object.FindObjectsOfType<RagdollGrabbableObject>();
+    Console.WriteLine($"[Example] Body copies in the ship: {copies.Length}");
+    foreach (RagdollGrabbableObject copy in copies)
+    {
+        Console.WriteLine($"[Example]   #{copy.bodyID} {copy.ragdoll.GetComponentInChildren<ScanNodeProperties>().headerText}: scrap value {copy.scrapValue} at {copy.transform.position}");
+    }
 }
 
 void Step(float seconds)

@@ -83,7 +83,6 @@ namespace SuicideBomberMod
             RecentExplosions.Clear();
             BomberVictimPlayerIds.Clear();
             QueuedPersistedVictimIdsThisRound.Clear();
-            KinematicLockedRagdollIds.Clear();
         }
 
         public static void ClearAllPersistedBodies()

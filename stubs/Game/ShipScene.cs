@@ -28,12 +28,12 @@ public static class ShipScene
 
         var ragdollPrefab = new GameObject("PlayerRagdoll");
         DeadBodyInfo body = ragdollPrefab.AddComponent<DeadBodyInfo>();
+        ScanNode(ragdollPrefab.transform, "Body", 5);
         body.bodyParts = new Rigidbody[6];
         for (int i = 0; i < body.bodyParts.Length; i++)
         {
             body.bodyParts[i] = Child("BodyPart" + i, ragdollPrefab.transform, new Vector3(0f, 0.3f * i, 0f)).gameObject.AddComponent<Rigidbody>();
         }
-        ScanNode(ragdollPrefab.transform, "Body", 5);
         round.playerRagdolls.Add(Asset(ragdollPrefab));
 
         round.allPlayerScripts = new[]

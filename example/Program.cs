@@ -1,8 +1,11 @@
 // Does the host's part: loads the plugin the way the BepInEx mod loader does and plays a round in the
 // stand-in game. Arguments: the map seed (12 when none is given); "detonate" to press the detonate key
-// halfway down instead of diving into the ground.
+// halfway down instead of diving into the ground; "meltdown" to load the FacilityMeltdown add-on's
+// stand-in before the plugin and run a meltdown that ends the round.
 using System;
 using System.Linq;
+using System.Reflection;
+using FacilityMeltdown.MeltdownSequence.Behaviours;
 using GameNetcodeStuff;
 using SuicideBomberMod;
 using UnityEngine;
@@ -12,8 +15,10 @@ using Object = UnityEngine.Object;
 const float Frame = 0.125f;
 int seed = args.Select(a => int.TryParse(a, out int s) ? s : (int?)null).FirstOrDefault(s => s != null) ?? 12;
 bool detonate = args.Contains("detonate");
+bool meltdown = args.Contains("meltdown");
 
 StartOfRound round = ShipScene.Build();
+if (meltdown) Assembly.Load("FacilityMeltdown");
 new GameObject("BepInEx_Manager").AddComponent<Plugin>();
 
 round.randomMapSeed = seed;
@@ -21,6 +26,7 @@ Console.WriteLine($"[Example] Landing on a moon with map seed {seed}.");
 round.StartCoroutine(round.openingDoorsSequence());
 for (float t = 0f; t < 10f && !round.allPlayerScripts.Any(BomberManager.IsActiveBomber); t += Frame) Engine.Step(Frame);
 var bombers = round.allPlayerScripts.Where(BomberManager.IsActiveBomber).ToList();
+if (meltdown) StartMeltdown();
 
 PlayerControllerB local = round.localPlayerController;
 if (BomberManager.IsActiveBomber(local))
@@ -67,7 +73,8 @@ if (victim != null && carrier != null)
     Step(1f);
 }
 
-round.ShipLeave();
+if (meltdown) AwaitMeltdownTakeOff();
+else round.ShipLeave();
 Step(5f);
 PrintBodyCopies();
 
@@ -79,6 +86,28 @@ desk.SellItemsOnServer();
 round.ShipLeave();
 Step(5f);
 PrintBodyCopies();
+
+// Only these two touch the add-on's types, so its assembly is loaded only with "meltdown".
+void StartMeltdown()
+{
+    new GameObject("MeltdownHandler").AddComponent<MeltdownHandler>().meltdownTimer = 12f;
+    Console.WriteLine("[Example] The facility's reactor melts down: 12 s left.");
+}
+
+void AwaitMeltdownTakeOff()
+{
+    MeltdownHandler handler = MeltdownHandler.Instance;
+    float exploded = 0f;
+    bool aliveBefore = !local.isPlayerDead;
+    while (!round.shipIsLeaving && Time.time < 120f)
+    {
+        Engine.Step(Frame);
+        if (exploded == 0f && handler.meltdownTimer <= 0f) exploded = Time.time;
+    }
+    string fate = !aliveBefore ? "found dead already" : local.isPlayerDead ? "killed" : "spared";
+    Console.WriteLine($"[Example] The meltdown explosion {fate} {local.playerUsername} (in the ship: {local.isInHangarShipRoom}).");
+    Console.WriteLine($"[Example] The ship left automatically ({round.shipLeftAutomatically}) {Time.time - exploded:F1} s after the dialogue; meltdown timer: {handler.meltdownTimer:F1} s.");
+}
 
 void PrintBodyCopies()
 {

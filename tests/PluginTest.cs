@@ -14,7 +14,7 @@ namespace SuicideBomberMod.Tests
 {
     /// <summary>
     /// Loads the plugin once per test run, as the mod loader does, over a settings file that holds two
-    /// saved values; before each test it rebuilds the stand-in ship scene, clears the round state and
+    /// saved values and with the FacilityMeltdown add-on's stand-in loaded first; before each test it rebuilds the stand-in ship scene, clears the round state and
     /// puts the settings back to what was loaded. Console output (log and HUD) is captured per test.
     /// </summary>
     public abstract class PluginTest : IDisposable
@@ -45,6 +45,7 @@ namespace SuicideBomberMod.Tests
             TextWriter console = Console.Out;
             var output = new StringWriter();
             Console.SetOut(output);
+            Assembly.Load("FacilityMeltdown");
             new GameObject("BepInEx_Manager").AddComponent<Plugin>();
             Console.SetOut(console);
             LoadOutput = output.ToString();

@@ -9,8 +9,6 @@ namespace SuicideBomberMod.Tests
 {
     public class BodyTests : PluginTest
     {
-        private PlayerControllerB Player(string name) => Round.allPlayerScripts.Single(p => p.playerUsername == name);
-
         private static RagdollGrabbableObject[] Bodies() => Object.FindObjectsOfType<RagdollGrabbableObject>();
 
         /// <summary>Alex (seed 12) dives onto the landing spot; Blake dies in the blast, and Casey too with a 10 m kill range.</summary>

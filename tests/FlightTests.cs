@@ -16,8 +16,6 @@ namespace SuicideBomberMod.Tests
             return bomber;
         }
 
-        private PlayerControllerB Player(string name) => Round.allPlayerScripts.Single(p => p.playerUsername == name);
-
         private static float FallSpeed(PlayerControllerB player)
         {
             float height = player.transform.position.y;

@@ -55,6 +55,8 @@ namespace SuicideBomberMod.Tests
                 .ToDictionary(e => e, e => e.GetType().GetProperty("Value").GetValue(e));
         }
 
+        protected PlayerControllerB Player(string name) => Round.allPlayerScripts.Single(p => p.playerUsername == name);
+
         protected static void Step(float seconds, float frame = 0.125f)
         {
             for (float t = 0f; t < seconds; t += frame) Engine.Step(frame);

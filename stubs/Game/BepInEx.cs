@@ -100,12 +100,15 @@ namespace BepInEx.Configuration
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
         {
             var entry = new ConfigEntry<T>(this, section, key, defaultValue, configDescription ?? new ConfigDescription(""));
+            _entries.Add(entry);
             if (_saved.TryGetValue(section + "\n" + key, out string text) && ConfigEntryBase.TryParse(text, typeof(T), out object value))
             {
                 entry.Value = (T)value;
             }
-            _entries.Add(entry);
-            Save();
+            else
+            {
+                Save();
+            }
             return entry;
         }
 

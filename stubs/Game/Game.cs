@@ -37,14 +37,12 @@ public class QuickMenuManager : MonoBehaviour
 
 public class Item
 {
-    public string itemName;
 }
 
 public class DialogueSegment
 {
     public string speakerText;
     public string bodyText;
-    public float waitTime = 4f;
 }
 
 /// <summary>Prints what it shows.</summary>

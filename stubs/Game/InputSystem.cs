@@ -8,14 +8,12 @@ namespace UnityEngine.InputSystem
     public enum Key
     {
         None,
-        Space,
         A,
         B,
         C,
         D,
         S,
         W,
-        LeftShift,
         LeftCtrl
     }
 

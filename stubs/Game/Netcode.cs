@@ -15,6 +15,6 @@ namespace Unity.Netcode
     {
         public bool IsSpawned { get; private set; }
 
-        public void Spawn(bool destroyWithScene = false) => IsSpawned = true;
+        public void Spawn() => IsSpawned = true;
     }
 }

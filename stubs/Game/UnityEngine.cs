@@ -429,11 +429,12 @@ namespace UnityEngine
         public bool isKinematic;
     }
 
+    /// <summary>Plays no animation.</summary>
     public class Animator : Behaviour
     {
-        private readonly Dictionary<string, bool> _bools = new Dictionary<string, bool>();
-
-        public void SetBool(string name, bool value) => _bools[name] = value;
+        public void SetBool(string name, bool value)
+        {
+        }
     }
 }
 

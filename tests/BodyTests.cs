@@ -15,7 +15,7 @@ namespace SuicideBomberMod.Tests
         private void BlowUpNearTeammates(float killRange = 7.5f)
         {
             Plugin.Instance.ExplosionKillRange.Value = killRange;
-            Assert.Same(Round.localPlayerController, Land(12).Single());
+            LocalBomber();
             Keyboard.current.Press(Key.LeftCtrl);
             Step(3f);
             Keyboard.current.Release(Key.LeftCtrl);

@@ -9,13 +9,6 @@ namespace SuicideBomberMod.Tests
 {
     public class FlightTests : PluginTest
     {
-        private PlayerControllerB LocalBomber()
-        {
-            PlayerControllerB bomber = Land(12).Single();
-            Assert.Same(Round.localPlayerController, bomber);
-            return bomber;
-        }
-
         private static float FallSpeed(PlayerControllerB player)
         {
             float height = player.transform.position.y;

@@ -55,6 +55,14 @@ namespace SuicideBomberMod.Tests
                 .ToDictionary(e => e, e => e.GetType().GetProperty("Value").GetValue(e));
         }
 
+        /// <summary>Lands with seed 12, which picks the local player alone.</summary>
+        protected PlayerControllerB LocalBomber()
+        {
+            PlayerControllerB bomber = Land(12).Single();
+            Assert.Same(Round.localPlayerController, bomber);
+            return bomber;
+        }
+
         protected PlayerControllerB Player(string name) => Round.allPlayerScripts.Single(p => p.playerUsername == name);
 
         protected static void Step(float seconds, float frame = 0.125f)

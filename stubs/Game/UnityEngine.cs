@@ -55,7 +55,7 @@ namespace UnityEngine
 
         internal static IEnumerable<T> Live<T>()
         {
-            return SceneObjects.ToArray().Where(o => o != null).SelectMany(o => o.components).Where(c => c != null).OfType<T>();
+            return SceneObjects.ToArray().SelectMany(o => o.components).OfType<T>();
         }
 
         internal static void Call(object target, string methodName)
@@ -219,11 +219,11 @@ namespace UnityEngine
             return component;
         }
 
-        public T GetComponent<T>() => components.Where(c => c != null).OfType<T>().FirstOrDefault();
+        public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
 
         public T GetComponentInChildren<T>() => GetComponentsInChildren<T>().FirstOrDefault();
 
-        public T[] GetComponentsInChildren<T>() => Hierarchy(this).SelectMany(o => o.components).Where(c => c != null).OfType<T>().ToArray();
+        public T[] GetComponentsInChildren<T>() => Hierarchy(this).SelectMany(o => o.components).OfType<T>().ToArray();
     }
 
     public class Component : Object

@@ -420,6 +420,10 @@ namespace SuicideBomberMod
                     return;
                 }
             }
+
+            // No recent explosion accounts for this death, so a mark left from surviving an
+            // earlier blast is dropped.
+            BomberVictimPlayerIds.Remove((int)victim.playerClientId);
         }
 
         private static void CheckAndRegisterPotentialVictim(PlayerControllerB player, Vector3 explosionPosition)

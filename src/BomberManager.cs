@@ -532,7 +532,7 @@ namespace SuicideBomberMod
             {
                 if (ragdoll == null) continue;
 
-                bool isOnShip = ragdoll.isInShipRoom || ragdoll.isInElevator || (ragdoll.isHeld && ragdoll.playerHeldBy != null && ragdoll.playerHeldBy.isInHangarShipRoom) || (ragdoll.ragdoll != null && (ragdoll.ragdoll.isInShip || ragdoll.ragdoll.parentedToShip)) || (startOfRound.elevatorTransform != null && ragdoll.transform.IsChildOf(startOfRound.elevatorTransform));
+                bool isOnShip = ragdoll.isInShipRoom || ragdoll.isInElevator || (ragdoll.isHeld && ragdoll.playerHeldBy != null && (ragdoll.playerHeldBy.isInElevator || ragdoll.playerHeldBy.isInHangarShipRoom)) || (ragdoll.ragdoll != null && (ragdoll.ragdoll.isInShip || ragdoll.ragdoll.parentedToShip)) || (startOfRound.elevatorTransform != null && ragdoll.transform.IsChildOf(startOfRound.elevatorTransform));
                 if (!isOnShip && startOfRound.shipInnerRoomBounds != null)
                 {
                     isOnShip = startOfRound.shipInnerRoomBounds.bounds.Contains(ragdoll.transform.position);

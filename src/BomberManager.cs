@@ -467,8 +467,7 @@ namespace SuicideBomberMod
                 // and stops.
                 if (causeOfDeath == CauseOfDeath.Blast || dist <= victimDamageRadius)
                 {
-                    int victimPlayerId = (int)victim.playerClientId;
-                    BomberVictimPlayerIds.Add(victimPlayerId);
+                    BomberVictimPlayerIds.Add((int)victim.playerClientId);
                     QueuePersistedVictimBodyForRoundDeath(victim);
                     return;
                 }
@@ -484,13 +483,11 @@ namespace SuicideBomberMod
             if (WasBomberThisRound(player.playerClientId)) return;
 
             float dist = Vector3.Distance(player.transform.position, explosionPosition);
-            // The cutoff is the kill range plus 1.5 units, taken from GroundImpactGracePeriod and
-            // used here as a distance. This only marks the player as a victim and does not queue a
-            // persisted body.
-            if (dist <= (Plugin.Instance.ExplosionKillRange.Value + GroundImpactGracePeriod))
+            // The cutoff is the kill range plus 1.5 units. This only marks the player as a victim
+            // and does not queue a persisted body.
+            if (dist <= (Plugin.Instance.ExplosionKillRange.Value + 1.5f))
             {
-                int victimPlayerId = (int)player.playerClientId;
-                BomberVictimPlayerIds.Add(victimPlayerId);
+                BomberVictimPlayerIds.Add((int)player.playerClientId);
             }
         }
 
@@ -928,11 +925,9 @@ namespace SuicideBomberMod
         {
             if (ragdollGrabbable == null) return;
 
-            int victimPlayerId = ragdollGrabbable.bodyID;
-            if (!IsTeammateKilledByBomber(victimPlayerId)) return;
+            if (!IsTeammateKilledByBomber(ragdollGrabbable.bodyID)) return;
 
-            int creditVal = Plugin.Instance.TeammateBodyCreditValue.Value;
-            SetRagdollScrapValueSafely(ragdollGrabbable, creditVal);
+            SetRagdollScrapValueSafely(ragdollGrabbable, Plugin.Instance.TeammateBodyCreditValue.Value);
         }
 
         /// <summary>

@@ -273,11 +273,10 @@ namespace SuicideBomberMod.Patches
                 return;
             }
 
-            int bodyId = __instance.bodyID;
             int target = Plugin.Instance.TeammateBodyCreditValue.Value;
             // The cheap value comparison runs first. The value is reapplied whenever anything else
             // changes it away from the configured amount.
-            if (((GrabbableObject)__instance).scrapValue != target && BomberManager.IsTeammateKilledByBomber(bodyId))
+            if (__instance.scrapValue != target && BomberManager.IsTeammateKilledByBomber(__instance.bodyID))
             {
                 BomberManager.ApplyVictimBodyScrapValue(__instance);
             }
